@@ -186,7 +186,7 @@ namespace make_msx_video
 		}
 
 		// The video stream as the .pre values, the frames and the .bin8 audio describe it.
-		byte[] ExpectedVideo( string extension, int screen, int version, int freq, int xSize, int ySize, int xPos, int yPos )
+		byte[] ExpectedVideo( int screen, int version, int freq, int xSize, int ySize, int xPos, int yPos )
 		{
 			var pre = ReadPre();
 			var frameStep = double.Parse( pre["frames_per_audio_packet"], CultureInfo.InvariantCulture );
@@ -194,6 +194,7 @@ namespace make_msx_video
 			var packetSize = double.Parse( pre["audio_packet_size"], CultureInfo.InvariantCulture );
 			var offset = long.Parse( pre["audio_offset_bytes"] );
 			var audio = File.ReadAllBytes( Path.Combine( dir, "audio", "clip.bin8" ) );
+			var extension = ".sc" + screen.ToString( "x" );
 			long audioPtr = 0;
 			var o = new List<byte>();
 			Action<int> addAudio = n => { for( int i = 0; i < n; i++, audioPtr++ ) o.Add( audioPtr >= offset && audioPtr - offset < audio.Length ? audio[audioPtr - offset] : (byte)0x80 ); };
@@ -250,9 +251,8 @@ namespace make_msx_video
 			MakeWork( ".sc8", 4, 7 + 256 * 192, 40000, 16 );
 			var cfg = Config( "screen=8", "image=136:102:60:44" );
 			Assert.Equal( 0, Run( null, cfg, "-preprocess" ).code );
-			var r = Run( null, cfg, "-create" );
-			Assert.Equal( 0, r.code );
-			Assert.Equal( ExpectedVideo( ".sc8", 8, 1, 60, 136, 102, 60, 44 ), File.ReadAllBytes( Path.Combine( dir, "clip.sc8" ) ) );
+			Assert.Equal( 0, Run( null, cfg, "-create" ).code );
+			Assert.Equal( ExpectedVideo( 8, 1, 60, 136, 102, 60, 44 ), File.ReadAllBytes( Path.Combine( dir, "clip.sc8" ) ) );
 		}
 
 		[Theory]
@@ -264,7 +264,7 @@ namespace make_msx_video
 			var cfg = Config( "screen2_ver=" + version, "machine_freq=" + freq );
 			Assert.Equal( 0, Run( null, cfg, "-preprocess" ).code );
 			Assert.Equal( 0, Run( null, cfg, "-create" ).code );
-			Assert.Equal( ExpectedVideo( ".sc2", 2, version, freq, 256, 192, 0, 0 ), File.ReadAllBytes( Path.Combine( dir, "clip.sc2" ) ) );
+			Assert.Equal( ExpectedVideo( 2, version, freq, 256, 192, 0, 0 ), File.ReadAllBytes( Path.Combine( dir, "clip.sc2" ) ) );
 		}
 	}
 }
