@@ -85,9 +85,8 @@ namespace make_msx_video
 		}
 
 		/// <summary>
-		/// FileStream.Read may return fewer bytes than asked for, so this loops until exactly len
-		/// bytes are in buf. Because it does not stop on a zero-byte read, len must not exceed what
-		/// is left in the file.
+		/// FileStream.Read may return fewer bytes than asked for, so this loops until len bytes
+		/// are in buf, or until a zero-byte read shows that the end of the file was reached.
 		/// </summary>
 		static void ReadBuffer( FileStream fi, byte[] buf, int len )
 		{
@@ -96,6 +95,7 @@ namespace make_msx_video
 			while( rem > 0 )
 			{
 				var bytesRead = fi.Read( buf, localCounter, rem );
+				if( bytesRead == 0 ) break;
 				rem -= bytesRead;
 				localCounter += bytesRead;
 			}
@@ -399,7 +399,7 @@ namespace make_msx_video
 			{
 				if( screen == 2 )
 				{
-					if( x_size != 256 && y_size != 192 )
+					if( x_size != 256 || y_size != 192 )
 					{
 						Console.Write( "ERROR: Wrong image geometry for screen 2 video" );
 						Environment.Exit( 4 );
@@ -994,9 +994,8 @@ namespace make_msx_video
 					audioBuffer = new byte[32768];
 					dataBuffer = new byte[65536];
 					
-					// Preloads the first 32 KB chunk. The file must hold at least that much, since
-					// ReadBuffer needs the full length. The first 16384 audio bytes are then
-					// written straight after the header.
+					// Preloads the first 32 KB chunk, or the whole file when it is shorter. The
+					// first 16384 audio bytes are then written straight after the header.
 					ReadBuffer( audioFile, audioBuffer, 0x8000 );
 					audioSizeCounter = (fileSize-32768);
 					audioChunkPtr = 0;

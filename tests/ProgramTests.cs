@@ -256,11 +256,13 @@ namespace make_msx_video
 		}
 
 		[Theory]
-		[InlineData( 1, 60 )]
-		[InlineData( 0, 50 )]
-		public void CreateWritesScreen2Video( int version, int freq )
+		[InlineData( 1, 60, 33000 )]
+		[InlineData( 0, 50, 33000 )]
+		// Audio shorter than the first 32 KB chunk.
+		[InlineData( 1, 60, 20000 )]
+		public void CreateWritesScreen2Video( int version, int freq, int samples )
 		{
-			MakeWork( ".sc2", 3, 7 + 0x3800, 33000, 16 );
+			MakeWork( ".sc2", 3, 7 + 0x3800, samples, 16 );
 			var cfg = Config( "screen2_ver=" + version, "machine_freq=" + freq );
 			Assert.Equal( 0, Run( null, cfg, "-preprocess" ).code );
 			Assert.Equal( 0, Run( null, cfg, "-create" ).code );
