@@ -102,31 +102,31 @@ namespace make_msx_video
 		}
 
 		/// <summary>
-		/// Runs in two passes over the raw audio. With flag false it only measures the peak into
-		/// minVal and maxVal, then sets audioFactor. With flag true it writes fn + "8": unsigned
+		/// Runs in two passes over the raw audio. With writeOutput false it only measures the peak into
+		/// minVal and maxVal, then sets audioFactor. With writeOutput true it writes fn + "8": unsigned
 		/// 8-bit samples scaled by audioFactor. The measuring pass must run first, because the
 		/// writing pass depends on the factor it produces.
 		/// </summary>
-		static void Preprocess( bool flag, long fisi, string message, string fn )
+		static void Preprocess( bool writeOutput, long inputFileSize, string message, string fn )
 		{
 			Int32 localPtr, bytesRead;
-			var localFileSize = fisi;
+			var localFileSize = inputFileSize;
 			// Each 16384-byte input chunk yields 8192 output bytes for 16-bit input, since each
 			// sample takes two bytes, or 16384 for 8-bit input.
 			Int32 localBufferSize = ( input_audio_bits == 16 ) ? 16384>>1 : 16384;
 			
-			var ibuffer = new byte[16384];
-			var ebuffer = new byte[localBufferSize];
+			var inputBuffer = new byte[16384];
+			var outputBuffer = new byte[localBufferSize];
 			
 			// One percent of the input size, used for the progress figure. For a 1,000,000-byte
 			// file this is 10000, so 500,000 bytes read shows 50%.
-			var wizard = ( (double)fisi / 100 );
+			var onePercent = ( (double)inputFileSize / 100 );
 			int repcount = 0;
 			long bytesReadCounter = 0;
 			
 			FileStream fi = new FileStream(fn, FileMode.Open);
 			FileStream fo = null;
-			if( flag == true ) 
+			if( writeOutput == true ) 
 			{
 				if( File.Exists( fn + "8" ) ) File.Delete( fn + "8" );
 				fo = new FileStream( fn + "8", FileMode.Create );
@@ -136,7 +136,7 @@ namespace make_msx_video
 				if( localFileSize < 16384 ) bytesRead = (int)localFileSize;
 				else bytesRead = 16384;
 				
-				ReadBuffer( fi, ibuffer, bytesRead );
+				ReadBuffer( fi, inputBuffer, bytesRead );
 				localFileSize -= bytesRead;
 				
 				// The whole buffer is converted even when the last chunk is short, but only the
@@ -149,19 +149,19 @@ namespace make_msx_video
 
 					if( input_audio_bits == 16 )
 					{
-						val = BitConverter.ToInt16( ibuffer, localPtr<<1 );
+						val = BitConverter.ToInt16( inputBuffer, localPtr<<1 );
 						// A signed 16-bit sample becomes unsigned 8-bit centred on 128.
 						// Convert.ToByte rounds to the nearest value and throws outside 0..255, so
 						// audioFactor must keep |val| * audioFactor / 256 below 127.5.
-						ebuffer[localPtr] = Convert.ToByte( ( val * audioFactor / 256 ) + 128 );
+						outputBuffer[localPtr] = Convert.ToByte( ( val * audioFactor / 256 ) + 128 );
 					}
 					else
 					{
-						val = ibuffer[localPtr];
-						ebuffer[localPtr] = Convert.ToByte( ( ( val - 128 ) * audioFactor ) + 128 );
+						val = inputBuffer[localPtr];
+						outputBuffer[localPtr] = Convert.ToByte( ( ( val - 128 ) * audioFactor ) + 128 );
 					}
 
-					if( flag == false )
+					if( writeOutput == false )
 					{
 						// Measures 8-bit input as signed around zero, so both sample widths share
 						// the same min/max logic.
@@ -177,7 +177,7 @@ namespace make_msx_video
 				if( repcount >= 63 )
 				{
 					repcount = 0;
-					Console.Write( message + "... " + ( (int)( bytesReadCounter / wizard ) ).ToString() + "%" +
+					Console.Write( message + "... " + ( (int)( bytesReadCounter / onePercent ) ).ToString() + "%" +
 						" (" + minVal.ToString() + "/" + maxVal.ToString() + ")" + "\r" );
 				}
 				else repcount++;
@@ -185,10 +185,10 @@ namespace make_msx_video
 				// From here bytesRead counts output bytes, not input bytes.
 				if( input_audio_bits == 16 ) bytesRead >>= 1;
 				
-				if( flag == true ) fo.Write( ebuffer, 0, bytesRead );
+				if( writeOutput == true ) fo.Write( outputBuffer, 0, bytesRead );
             }
             fi.Close();
-			if( flag == true ) fo.Close();
+			if( writeOutput == true ) fo.Close();
 			else
 			{
 				// Sets the scale factor from the larger magnitude of the two peaks. For 16-bit
