@@ -848,21 +848,21 @@ namespace make_msx_video
 					// Only the first .pre file is used. Its stem names both the .bin8 audio input
 					// and the output video.
 					var preprocessFiles = Directory.EnumerateFiles(workdir, "*.pre");
-					var preprocessFileNoExtension = "";
+					var preprocessFilename = "";
 					foreach(var currentFile in preprocessFiles)
 					{
-						preprocessFileNoExtension = currentFile;
+						preprocessFilename = currentFile;
 						break; // using only first preprocess file
 					}
-					if( Path.GetFileNameWithoutExtension(preprocessFileNoExtension) == "" )
+					if( Path.GetFileNameWithoutExtension(preprocessFilename) == "" )
 					{
 						Console.WriteLine( "ERROR: no preprocess file was found." );
 						Environment.Exit( 5 );
 					}
 
-					Console.WriteLine("Reading preprocess file \"" + Path.GetFileName(preprocessFileNoExtension) + "\"");
+					Console.WriteLine("Reading preprocess file \"" + Path.GetFileName(preprocessFilename) + "\"");
 						
-					fsConfig = new FileStream( preprocessFileNoExtension, FileMode.Open, FileAccess.Read, FileShare.Read );
+					fsConfig = new FileStream( preprocessFilename, FileMode.Open, FileAccess.Read, FileShare.Read );
 					if( fsConfig == null )
 					{
 						Console.WriteLine( "Error operning preprocess file" );
@@ -963,7 +963,7 @@ namespace make_msx_video
 						Environment.Exit( 4 );
 					}
 
-					var machineFilename = workdir + Path.GetFileNameWithoutExtension(preprocessFileNoExtension) + extension;
+					var machineFilename = workdir + Path.GetFileNameWithoutExtension(preprocessFilename) + extension;
 					if( File.Exists(machineFilename) ) File.Delete(machineFilename);
 					var machineFileStream = new FileStream(machineFilename, FileMode.Create);
 					// Header: a format byte (0xFB for screen 2 version 1, otherwise 0xFC), then
@@ -986,7 +986,7 @@ namespace make_msx_video
 						machineFileStream.WriteByte( (byte)y_size );
 					}
 					
-					audioFile = new FileStream(workdir + audioDir + Path.GetFileNameWithoutExtension(preprocessFileNoExtension) + ".bin8",
+					audioFile = new FileStream(workdir + audioDir + Path.GetFileNameWithoutExtension(preprocessFilename) + ".bin8",
 						FileMode.Open);
 					fileSize = audioFile.Length;
 					audioPtr = 0;
