@@ -771,8 +771,8 @@ namespace make_msx_video
 						counter = imageFilename.Length;
 						var numberOfDigits = 0;
 						while( numberOfDigits < counter && Char.IsDigit( imageFilename[counter-numberOfDigits-1] ) ) numberOfDigits++;
-						var imageFileNameIndexed = imageFilename.Substring( 0, counter-numberOfDigits );
-						Console.WriteLine( "Filename format is \"" + imageFileNameIndexed + "\" and " + numberOfDigits + " digits" );
+						var imageFilenamePrefix = imageFilename.Substring( 0, counter-numberOfDigits );
+						Console.WriteLine( "Filename format is \"" + imageFilenamePrefix + "\" and " + numberOfDigits + " digits" );
 						
 						Console.Write( "Looking for image files...\r" );
 						counter = 0;
@@ -783,7 +783,7 @@ namespace make_msx_video
 						// missing index.
 						for( indexImageFile = 0; indexImageFile < highIndexLimit; indexImageFile++ )
 						{
-							if( !File.Exists(workdir + graphicsDir + imageFileNameIndexed + indexImageFile.ToString("D" + numberOfDigits) + extension) ) break;
+							if( !File.Exists(workdir + graphicsDir + imageFilenamePrefix + indexImageFile.ToString("D" + numberOfDigits) + extension) ) break;
 							imageFilesFound = indexImageFile + 1;
 							if( counter >= 1023 ) 
 							{
@@ -832,7 +832,7 @@ namespace make_msx_video
 						outf.WriteLine( "frames_per_audio_packet=" + framesPerAps );
 						outf.WriteLine( "frame_count=" + imageFilesFound );
 						outf.WriteLine( "audio_packet_size=" + audioPacketSize );
-						outf.WriteLine( "filename_pre=" + imageFileNameIndexed );
+						outf.WriteLine( "filename_pre=" + imageFilenamePrefix );
 						outf.WriteLine( "filename_digits=" + numberOfDigits );
 						outf.WriteLine( "audio_offset_bytes=" + audioOffsetBytes );
 						outf.Close();
@@ -877,7 +877,7 @@ namespace make_msx_video
 					frameStep = 0;
 					numberOfDigits = 0;
 					double audioPacketSize = 0;
-					var imageFileName = "";
+					var imageFilenamePrefix = "";
 
 					while( srConfig.EndOfStream == false )
 					{
@@ -923,8 +923,8 @@ namespace make_msx_video
 							}
 							else if( string.Equals( fldSplit[0], "filename_pre", StringComparison.OrdinalIgnoreCase ) )
 							{
-								imageFileName = fldSplit[1];
-								if( imageFileName.Length == 0 ) invalidValue = true;
+								imageFilenamePrefix = fldSplit[1];
+								if( imageFilenamePrefix.Length == 0 ) invalidValue = true;
 							}
 							else if( string.Equals( fldSplit[0], "filename_digits", StringComparison.OrdinalIgnoreCase ) )
 							{
@@ -1022,7 +1022,7 @@ namespace make_msx_video
 						}
 						else counterToTest++;
 						
-						configFileName = workdir + graphicsDir + imageFileName + currentFrame.ToString("D" + numberOfDigits) + extension;
+						configFileName = workdir + graphicsDir + imageFilenamePrefix + currentFrame.ToString("D" + numberOfDigits) + extension;
 						var imageFrameStream = new FileStream(configFileName, FileMode.Open);
 						// Image files are read up to 49159 bytes. Pixel data is taken from offset
 						// 7 onward, past the file's 7-byte header.
