@@ -1022,8 +1022,8 @@ namespace make_msx_video
 						}
 						else counterToTest++;
 						
-						configFileName = workdir + graphicsDir + imageFilenamePrefix + currentFrame.ToString("D" + numberOfDigits) + extension;
-						var imageFrameStream = new FileStream(configFileName, FileMode.Open);
+						var imageFrameFilename = workdir + graphicsDir + imageFilenamePrefix + currentFrame.ToString("D" + numberOfDigits) + extension;
+						var imageFrameStream = new FileStream(imageFrameFilename, FileMode.Open);
 						// Image files are read up to 49159 bytes. Pixel data is taken from offset
 						// 7 onward, past the file's 7-byte header.
 						ReadBuffer( imageFrameStream, frameBuffer, imageFrameStream.Length > 49159 ? 49159 : Convert.ToInt32(imageFrameStream.Length) );
