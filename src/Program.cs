@@ -804,8 +804,8 @@ namespace make_msx_video
 						// repeated to match the audio length.
 						var framesPerAps = imageFilesFound / audioPackets;
 						Console.WriteLine( "Frames per audio packet -> " + framesPerAps );
-						var framesFcount = imageFilesFound / (double)framesPerAps;
-						Console.WriteLine( "Number of frames to video -> " + framesFcount );
+						var videoFrameCount = imageFilesFound / (double)framesPerAps;
+						Console.WriteLine( "Number of frames to video -> " + videoFrameCount );
 
 						
 						double audio_dur = numberOfSamples/22050.0;
@@ -963,27 +963,27 @@ namespace make_msx_video
 						Environment.Exit( 4 );
 					}
 
-					var machineFilename = workdir + Path.GetFileNameWithoutExtension(preprocessFilename) + extension;
-					if( File.Exists(machineFilename) ) File.Delete(machineFilename);
-					var machineFileStream = new FileStream(machineFilename, FileMode.Create);
+					var videoFilename = workdir + Path.GetFileNameWithoutExtension(preprocessFilename) + extension;
+					if( File.Exists(videoFilename) ) File.Delete(videoFilename);
+					var videoFileStream = new FileStream(videoFilename, FileMode.Create);
 					// Header: a format byte (0xFB for screen 2 version 1, otherwise 0xFC), then
 					// the screen number with bit 7 set for 50 Hz, then the width and height. For
 					// screen 2 these are 32x24 characters; for other screens they are pixels, with
 					// a width of 256 stored as 0.
-					if( ( screen == 2 ) && ( screen2_ver == 1 ) ) machineFileStream.WriteByte( 0xFB );
-					else machineFileStream.WriteByte( 0xFC );
-					if( machine_freq == 50 ) machineFileStream.WriteByte( (byte)( screen | 0x80 ) );
-					else machineFileStream.WriteByte( (byte)screen );
+					if( ( screen == 2 ) && ( screen2_ver == 1 ) ) videoFileStream.WriteByte( 0xFB );
+					else videoFileStream.WriteByte( 0xFC );
+					if( machine_freq == 50 ) videoFileStream.WriteByte( (byte)( screen | 0x80 ) );
+					else videoFileStream.WriteByte( (byte)screen );
 					if( screen == 2 )
 					{
-						machineFileStream.WriteByte( 0x20 );
-						machineFileStream.WriteByte( 0x18 );
+						videoFileStream.WriteByte( 0x20 );
+						videoFileStream.WriteByte( 0x18 );
 					}
 					else 
 					{
-						if( x_size < 256 ) machineFileStream.WriteByte( (byte)x_size );
-						else machineFileStream.WriteByte( 0 );
-						machineFileStream.WriteByte( (byte)y_size );
+						if( x_size < 256 ) videoFileStream.WriteByte( (byte)x_size );
+						else videoFileStream.WriteByte( 0 );
+						videoFileStream.WriteByte( (byte)y_size );
 					}
 					
 					audioFile = new FileStream(workdir + audioDir + Path.GetFileNameWithoutExtension(preprocessFilename) + ".bin8",
@@ -1001,12 +1001,12 @@ namespace make_msx_video
 					audioChunkPtr = 0;
 					
 					for( counter = 0; counter < 16384; counter++ ) dataBuffer[counter] = GetAudioByte();
-					machineFileStream.Write( dataBuffer, 0, 16384 );
+					videoFileStream.Write( dataBuffer, 0, 16384 );
 					
 					frameBuffer = new byte[491534];
 
 					var imageOutputPageFlag = 0;
-					var counterToTest = 0;
+					var progressCounter = 0;
 					var accumulatingBytes = (double)audioPtr;
 
 					// The fractional frame position advances by frameStep and is floored to pick
@@ -1015,12 +1015,12 @@ namespace make_msx_video
 					{
 						
 						var currentFrame = Convert.ToInt32(Math.Floor(currentFrameCount));
-						if( counterToTest >= 63 )
+						if( progressCounter >= 63 )
 						{
 							Console.Write( "Processing frame " + currentFrame + "...\r" );
-							counterToTest = 0;
+							progressCounter = 0;
 						}
-						else counterToTest++;
+						else progressCounter++;
 						
 						var imageFrameFilename = workdir + graphicsDir + imageFilenamePrefix + currentFrame.ToString("D" + numberOfDigits) + extension;
 						var imageFrameStream = new FileStream(imageFrameFilename, FileMode.Open);
@@ -1108,16 +1108,16 @@ namespace make_msx_video
 							dataBuffer[counter] = GetAudioByte();
 							counter++;
 						}
-						machineFileStream.Write( dataBuffer, 0, counter );
+						videoFileStream.Write( dataBuffer, 0, counter );
 						
 						accumulatingBytes = nextAccumulatingBytes;
 					}
 					
 					// A zero byte closes the stream after the last frame.
-					machineFileStream.WriteByte( 0 );
-					machineFileStream.Close();
+					videoFileStream.WriteByte( 0 );
+					videoFileStream.Close();
 					audioFile.Close();
-					Console.WriteLine("Video file \"" + machineFilename + "\" creation has finished.");
+					Console.WriteLine("Video file \"" + videoFilename + "\" creation has finished.");
 
 					break;
 				}
