@@ -802,9 +802,9 @@ namespace make_msx_video
 						// Source frames per output frame. The value can be fractional: in -create
 						// the step through the frame list is this value, so images get skipped or
 						// repeated to match the audio length.
-						var framesPerAps = imageFilesFound / audioPackets;
-						Console.WriteLine( "Frames per audio packet -> " + framesPerAps );
-						var videoFrameCount = imageFilesFound / (double)framesPerAps;
+						var framesPerAudioPacket = imageFilesFound / audioPackets;
+						Console.WriteLine( "Frames per audio packet -> " + framesPerAudioPacket );
+						var videoFrameCount = imageFilesFound / framesPerAudioPacket;
 						Console.WriteLine( "Number of frames to video -> " + videoFrameCount );
 
 						
@@ -829,7 +829,7 @@ namespace make_msx_video
 						if( File.Exists(outFilename) ) File.Delete(outFilename);
 						var outf = File.CreateText(outFilename);
 						outf.WriteLine( "frame_rate=" + frame_rate );
-						outf.WriteLine( "frames_per_audio_packet=" + framesPerAps );
+						outf.WriteLine( "frames_per_audio_packet=" + framesPerAudioPacket );
 						outf.WriteLine( "frame_count=" + imageFilesFound );
 						outf.WriteLine( "audio_packet_size=" + audioPacketSize );
 						outf.WriteLine( "filename_pre=" + imageFilenamePrefix );
