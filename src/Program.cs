@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Threading;
-using System.Linq;
 using System.Globalization;
 
 namespace make_msx_video
@@ -76,7 +75,7 @@ namespace make_msx_video
 					audioChunkPtr = 0;
 					var bytesToRead = ( audioSizeCounter >= 0x8000 ) ? 0x8000 : (int)audioSizeCounter;
 					ReadBuffer( audioFile, audioBuffer, bytesToRead );
-					audioSizeCounter -= ( bytesToRead );
+					audioSizeCounter -= bytesToRead;
 				}
 				else audioChunkPtr++;
 			}
@@ -303,7 +302,7 @@ namespace make_msx_video
 								source_fps = 0;
 								Double.TryParse(
 									fldSplit[1],
-									System.Globalization.NumberStyles.Float,
+									NumberStyles.Float,
 									CultureInfo.InvariantCulture,
 									out source_fps);
 								if( source_fps == 0 ) invalidValue = true;
@@ -1064,7 +1063,7 @@ namespace make_msx_video
 
 						else
 						{
-							dataBuffer[0] = (byte)0xFC;
+							dataBuffer[0] = 0xFC;
 							counter = 1;
 							for( int localCounter = 0; localCounter < y_size; localCounter++ )
 							{
